@@ -5,6 +5,8 @@ using System.Windows.Threading;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using TelteRix.ViewModels;
 
+[assembly: BootstrapperApplication(typeof(TelteRix.BootstrapperApp))]
+
 namespace TelteRix;
 
 public partial class App : Application
@@ -55,7 +57,7 @@ public class BootstrapperApp : BootstrapperApplication
         Engine.Quit(0);
     }
 
-    private static string DetectLanguage()
+    internal static string DetectLanguage()
     {
         // Matching is by prefix, so "pt-PT" maps to "pt-BR" and "zh-TW" to "zh-CN"; any other
         // culture gets en-US.

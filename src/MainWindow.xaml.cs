@@ -28,6 +28,9 @@ public partial class MainWindow : Window
 
         // The starting page raises no PropertyChanged, so it is shown explicitly here.
         NavigateToPage(vm.Page);
+
+        // Once the window is up, on the UI thread, since the version check's changes touch it.
+        Loaded += async (s, e) => await vm.FetchLatestVersionAsync();
     }
 
     private void NavigateToPage(InstallerPage page)
