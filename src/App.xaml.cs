@@ -25,7 +25,7 @@ public class BootstrapperApp : BootstrapperApplication
     {
         App app = new App();
         app.InitializeComponent();
-        app.DispatcherUnhandledException += (s, e) => { e.Handled = true; };
+        app.DispatcherUnhandledException += (s, e) => { e.Handled = true; Engine.Log(LogLevel.Error, e.Exception.ToString()); };
         // Set before Engine.Detect, so detection callbacks can already reach the UI thread through
         // it.
         Dispatcher = app.Dispatcher;
@@ -53,8 +53,8 @@ public class BootstrapperApp : BootstrapperApplication
         window.Show();
         app.Run();
 
-        // app.Run blocks until WPF shuts down; only then is Burn told to quit with exit code 0.
-        Engine.Quit(0);
+        // app.Run blocks until WPF shuts down; only then is Burn told to quit, with the run's result.
+        Engine.Quit(vm.ExitCode);
     }
 
     internal static string DetectLanguage()

@@ -147,6 +147,8 @@ namespace TelteRix.ViewModels
         public bool NeedsRestart { get => _needsRestart; set { _needsRestart = value; OnPropertyChanged(); } }
         public string ErrorMessage { get => _errorMessage; set { _errorMessage = value; OnPropertyChanged(); } }
         public string LanguageCode { get => _languageCode; set { _languageCode = value; OnPropertyChanged(); } }
+        // Burn's exit code: ERROR_INSTALL_FAILURE (1603) once an action has ended in failure, else 0.
+        public int ExitCode => Page == InstallerPage.Finish && !InstallSuccess ? 1603 : 0;
 
         public static readonly IReadOnlyList<(string Code, string DisplayName)> AppLanguages = new[]
         {
@@ -258,7 +260,11 @@ namespace TelteRix.ViewModels
             var parts = s.Split('.');
             var ver = new string[] { "0", "0", "0", "0" };
             for (int i = 0; i < parts.Length && i < 4; i++)
-                ver[i] = parts[i];
+            {
+                // Only a part's leading digits count, so "0-beta" reads as 0.
+                var digits = System.Text.RegularExpressions.Regex.Match(parts[i], @"^\d+").Value;
+                ver[i] = digits.Length > 0 ? digits : "0";
+            }
             return Version.Parse(string.Join(".", ver));
         }
 
@@ -346,6 +352,14 @@ namespace TelteRix.ViewModels
             {
                 if (e.Status >= 0)
                     _engine.Engine.Apply(BootstrapperApp.MainWindowHandle);
+                else
+                    BootstrapperApp.Dispatcher.Invoke(() =>
+                    {
+                        InstallSuccess = false;
+                        ErrorMessage = string.Format("Error 0x{0:X8}", e.Status);
+                        Progress = 100;
+                        Page = InstallerPage.Finish;
+                    });
             };
 
             _engine.ExecuteProgress += (s, e) =>
@@ -697,16 +711,20 @@ namespace TelteRix.ViewModels
                 {
                     proc?.WaitForExit();
                     var exitCode = proc?.ExitCode ?? -1;
+                    // 3010: removed, and a reboot finishes it.
+                    bool ok = exitCode == 0 || exitCode == 3010;
 
                     // If MSI leaves files behind, clean them up now
-                    CleanResidualFiles();
+                    if (ok)
+                        CleanResidualFiles();
 
-                    if (RemoveUserData)
+                    if (ok && RemoveUserData)
                         CleanUserData();
 
                     BootstrapperApp.Dispatcher.Invoke(() =>
                     {
-                        InstallSuccess = true;
+                        InstallSuccess = ok;
+                        ErrorMessage = ok ? string.Empty : BuildUninstallErrorMessage(exitCode, logFile);
                         Progress = 100;
                         Page = InstallerPage.Finish;
                     });
@@ -935,7 +953,7 @@ namespace TelteRix.ViewModels
                                 using (var subKey = key.OpenSubKey(subKeyName))
                                 {
                                     var name = subKey?.GetValue("DisplayName") as string ?? "";
-                                    if (name.StartsWith("Ralsaro", StringComparison.OrdinalIgnoreCase))
+                                    if (name.StartsWith("Ralsaro Notes Tray", StringComparison.OrdinalIgnoreCase))
                                         key.DeleteSubKeyTree(subKeyName, false);
                                 }
                             }
@@ -1030,7 +1048,7 @@ namespace TelteRix.ViewModels
 
         private void CancelInstall()
         {
-            _engine.Engine.Quit(0);
+            _engine.Engine.Quit(ExitCode);
         }
 
         private void Finish()
@@ -1041,7 +1059,7 @@ namespace TelteRix.ViewModels
                 if (File.Exists(exePath))
                     Process.Start(exePath);
             }
-            _engine.Engine.Quit(0);
+            _engine.Engine.Quit(ExitCode);
         }
 
         private void RebootNow()
